@@ -1,4 +1,3 @@
-using MonitorService.Monitor;
 using Microsoft.AspNetCore.SignalR;
 using MonitorServiceAspnet.LoggerServer;
 using ZALVIRIO.SCADA.MultiProcessService.Controllers;
@@ -37,6 +36,7 @@ namespace MonitorServiceAspnet
                 builder.Services.AddSingleton<IRegisterService, RegisterService>();
                 builder.Services.AddSingleton<IUpdateService, UpdateService>();
                 builder.Services.AddSingleton<MELLARIAMonitor>();
+                builder.Services.AddSignalR();
                 builder.Services.AddControllers().AddApplicationPart(typeof(MultiProcessController).Assembly);
                 builder.Services.AddControllers().AddApplicationPart(typeof(MonitorService.Controllers.IotController).Assembly);
                 string AllowOrigins = "AllowOrigins";
@@ -61,6 +61,7 @@ namespace MonitorServiceAspnet
                 app.UseEndpoints(endpoints =>
                 {
                     endpoints.MapControllers();
+                    endpoints.MapHub<LogHub>("/LogHub");
                 });
                 app.Services.GetRequiredService<MELLARIAMonitor>().Monitor();
                 app.Run();

@@ -1,5 +1,4 @@
 using MQTTnet;
-using MQTTnet.Client;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -34,7 +33,7 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Helper
             try
             {
                 this.mellariaApiPort = mellariaApiPort;
-                var factory = new MqttFactory();
+                var factory = new MqttClientFactory();
                 client = factory.CreateMqttClient();
                 var options = new MqttClientOptionsBuilder()
                    .WithClientId(clientId).WithTcpServer(ip, port).WithCredentials(account, pwd).Build();

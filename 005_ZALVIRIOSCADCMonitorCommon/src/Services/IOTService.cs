@@ -1,5 +1,4 @@
 using MQTTnet;
-using MQTTnet.Client;
 using Newtonsoft.Json;
 using ZALVIRIO.SCADC.MonitorCommon.Helper;
 using ZALVIRIO.SCADC.MonitorCommon.Models;
@@ -65,7 +64,7 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Services
             return Task.Run(() =>
             {
                 var topic = arg.ApplicationMessage.Topic;
-                var msg = Encoding.UTF8.GetString(arg.ApplicationMessage.PayloadSegment);
+                var msg = Encoding.UTF8.GetString(arg.ApplicationMessage.Payload);
                 ProcessRecievedMsg(topic, msg);
             });
         }
