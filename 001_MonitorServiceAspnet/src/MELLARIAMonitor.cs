@@ -234,7 +234,7 @@ namespace MonitorServiceAspnet
             {
                 if (IsMultiProcess)  // 多进程模式 已经没有进程了(代表进程已经崩溃、被关闭)
                 {
-                    processPath = Path.Combine(processPath, "MELLARIARun.exe");
+                    processPath = Path.Combine(processPath, MELLARIA);
                     osCommand.StartProcess(processPath);  //重启
                 }
                 else

@@ -53,7 +53,7 @@ namespace MonitorServiceAspnet
                 app = builder.Build();
                 app.UseCors(AllowOrigins);
                 app.UseWebSockets();
-                app.UseMiddleware<WebSocketLogMiddleware>();
+                app.UseWhen(t => !t.Request.Path.StartsWithSegments("/LogHub"), t => t.UseMiddleware<WebSocketLogMiddleware>());//LogHub的WebSocket交给SignalR
                 app.UseSwagger();
                 app.UseSwaggerUI();
                 app.UseRouting();

@@ -511,7 +511,7 @@ namespace ZALVIRIO.SCADA.MultiProcessService.Controllers
                 }
                 else
                 {
-                    var fileNames = Directory.GetFiles(item.ProcessPath, "MELLARIARun.exe");
+                    var fileNames = Directory.GetFiles(item.ProcessPath, RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "MELLARIARun.exe" : "MELLARIARun");
                     if (fileNames?.Length != 1)
                     {
                         throw new Exception("该目录不是SMDC程序目录，请指定新程序目录");

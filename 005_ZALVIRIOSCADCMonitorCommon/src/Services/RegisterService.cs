@@ -209,7 +209,7 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Services
             RegisterInfo.ModifiedTime = DateTime.Now;
             // The requested project path and port are stored in the Edit* fields; SetProjectPath
             // and SetWebapiPort below read the incoming item, not the stored entry.
-            RegisterInfo.EditProjectPath = item.ProjectPath;
+            RegisterInfo.EditProjectPath = item.EditProjectPath;
             RegisterInfo.EditWebApiPort = item.EditWebApiPort;
             RegisterInfo.EditStatus = (int)EditStatusEnum.Edit;
             SaveProcessInfo();
