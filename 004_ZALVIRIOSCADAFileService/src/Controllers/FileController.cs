@@ -111,7 +111,7 @@ namespace ZALVIRIO.SCADA.FileService.Controllers
         {
             try
             {
-                string runFilePath = Path.Combine(path, "MELLARIARun.exe").Replace("\\", "/");
+                string runFilePath = Path.Combine(path, OperatingSystem.IsWindows() ? "MELLARIARun.exe" : "MELLARIARun").Replace("\\", "/");
                 return new ApiResult() { IsSuccess = System.IO.File.Exists(runFilePath) };
             }
             catch (Exception ex)
@@ -127,7 +127,13 @@ namespace ZALVIRIO.SCADA.FileService.Controllers
         {
             try
             {
-
+                //把上传到tmpUploads的文件复制到指定目录
+                foreach (var file in files)
+                {
+                    var sourceFile = Path.Combine(Environment.CurrentDirectory, "tmpUploads", file.FileName).Replace("\\", "/");
+                    Directory.CreateDirectory(file.FileDir);
+                    System.IO.File.Copy(sourceFile, Path.Combine(file.FileDir, file.FileName).Replace("\\", "/"), true);
+                }
                 return new ApiResult() { IsSuccess = true };
             }
             catch(Exception ex)
@@ -329,6 +335,7 @@ namespace ZALVIRIO.SCADA.FileService.Controllers
                 byte[] fileBuffer = Convert.FromBase64String(model.FileContent);
 
                 //下载文件保存到本地downloadpacks文件夹
+                Directory.CreateDirectory(Path.Combine(Environment.CurrentDirectory, "DownLoadPackages"));
                 string filePath = GetPathInFolder(Path.Combine(Environment.CurrentDirectory, "DownLoadPackages"), model.FileName).Replace("\\","/");
                 System.IO.File.WriteAllBytes(filePath, fileBuffer);
 

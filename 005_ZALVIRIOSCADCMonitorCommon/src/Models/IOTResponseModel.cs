@@ -135,9 +135,8 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Models
             // This reads the UTC tick count, the number of 100 ns steps since year 1.
             long currentTicks = DateTime.Now.ToUniversalTime().Ticks;
             ID = Guid.NewGuid().ToString("N");
-            // Dividing by currentTicks, not by a unit, makes Ts come out as 0 for any current
-            // date. For example, 6.38e17 minus 6.21e17, divided by 6.38e17, is 0 in integer maths.
-            Ts = (currentTicks - new DateTime(1970, 1, 1).Ticks) / currentTicks;
+            // Unix time in milliseconds.
+            Ts = (currentTicks - new DateTime(1970, 1, 1).Ticks) / TimeSpan.TicksPerMillisecond;
             Reporter = reporter;
             RequestId = requestid;
             Type = funType;
