@@ -2,6 +2,7 @@ using ZALVIRIO.SCADC.MonitorCommon;
 using ZALVIRIO.SCADC.MonitorCommon.Helper;
 using ZALVIRIO.SCADC.MonitorCommon.Interface;
 using ZALVIRIO.SCADC.MonitorCommon.Models;
+using ZALVIRIO.SCADC.MonitorCommon.Services;
 using System.Collections.Concurrent;
 using Newtonsoft.Json.Linq;
 using System.Runtime;
@@ -128,6 +129,7 @@ namespace MonitorServiceAspnet
             }
             MonitorMellariaTask();
             MonitorProcessTask();
+            MonitorIOTTask();
         }
 
         /// <summary>
@@ -529,6 +531,7 @@ namespace MonitorServiceAspnet
                 string MqttAccount = iotServiceConfig["MqttAccount"].ToString();        
                 string MqttPassword = iotServiceConfig["MqttPassword"].ToString();      
                 string GatewaySN = iotServiceConfig["GatewaySN"].ToString();          
+                new IOTService(MqttServer, MqttPort, MqttID, MqttAccount, MqttPassword, info.WebApiPort, processPath).Start();
             }
             catch (Exception ex)
             {
@@ -678,7 +681,7 @@ namespace MonitorServiceAspnet
                 {
                     throw new Exception("工程目录为空");
                 }
-                var iotServicePath = Path.Combine(projectPath ,"Modules","IOTService.scfg");  // 路径下的IOTService.scfg文件
+                var iotServicePath = Path.Combine(projDir ,"Modules","IOTService.scfg");  // 路径下的IOTService.scfg文件
                 var root = CommonHelper.LoadJsonConfig<JObject>(iotServicePath);
 
                 return root["ServerConfig"];
