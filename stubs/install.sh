@@ -7,6 +7,8 @@ cd "$(dirname "$0")/.."
 dotnet publish stubs/MELLARIARun -c Release -o /usr/MELLARIARunnerCore
 mkdir -p /etc/systemd/system
 install -m 644 stubs/systemctl/MELLARIARun.service /etc/systemd/system/MELLARIARun.service
-if [ ! -d /run/systemd/system ]; then
+if [ -d /run/systemd/system ]; then
+    systemctl daemon-reload
+else
     install -m 755 stubs/systemctl/systemctl /usr/local/bin/systemctl
 fi

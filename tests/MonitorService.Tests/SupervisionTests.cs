@@ -28,6 +28,7 @@ namespace MonitorService.Tests
             Assert.Equal("当前目录存在相同的文件名称，请重新命名", (string)service.Add("addA", other, 8113)["msg"]);
             Assert.Equal("WebApi端口重复", (string)service.Add("addB", other, 8112)["msg"]);
             Assert.Equal("工程路径重复", (string)service.Add("addB", project, 8113)["msg"]);
+            Assert.Equal("SMDC程序目录必填", (string)service.Post("MultiProcess/AddProcessInfo", $"{{\"editProjectPath\":\"{other}\",\"editWebApiPort\":8113}}")["msg"]);
             Assert.Equal("多进程目录不能在SMDC安装目录下", (string)service.Post("MultiProcess/AddProcessInfo",
                 new JObject { ["processPath"] = "/usr/MELLARIARunnerCore/x", ["editProjectPath"] = other, ["editWebApiPort"] = 8113 }.ToString())["msg"]);
         }
@@ -39,6 +40,7 @@ namespace MonitorService.Tests
             service.Enable("life");
             WaitFor(() => (string)service.Info("life")["status"] == "正在运行" && (int?)service.Info("life")["processId"] == service.RuntimeIds("life").FirstOrDefault());
             Assert.Equal("11.0.0.0", (string)service.Info("life")["version"]);
+            Assert.Equal("找不到路径为/no/such的进程注册信息", (string)service.Get("MultiProcess/RegisterProcess?processPath=/no/such&processId=1&version=1&status=x")["msg"]);
 
             var first = service.RuntimeIds("life").Single();
             System.Diagnostics.Process.GetProcessById(first).Kill();
@@ -63,6 +65,10 @@ namespace MonitorService.Tests
                 ["id"] = service.Info("edit")["id"], ["processPath"] = Path.Combine(service.WorkDir, "edit"), ["editProjectPath"] = newProject, ["editWebApiPort"] = 8132
             }.ToString());
             Assert.True((bool)result["isSuccess"], (string)result["msg"]);
+            Assert.Equal("该目录不是SMDC程序目录，请指定新程序目录", (string)service.Post("MultiProcess/EditProcessInfo", new JObject
+            {
+                ["id"] = service.Info("edit")["id"], ["processPath"] = newProject, ["editProjectPath"] = newProject, ["editWebApiPort"] = 8133
+            }.ToString())["msg"]);
             Assert.Equal(newProject, (string)service.Info("edit")["editProjectPath"]);
             using var http = new HttpClient();
             WaitFor(() => { try { return http.GetStringAsync("http://localhost:8132/DataService/WebApi/IsConnection").Result == "true"; } catch { return false; } });
@@ -101,7 +107,13 @@ namespace MonitorService.Tests
                 var project = service.MakeProject("main", 8152);
                 Assert.True((bool)service.Get($"MultiProcess/SetMainProgramStartConfig?path={project}/main.sproj")["isSuccess"]);
                 Assert.Equal(project + "/main.sproj", (string)JObject.Parse(File.ReadAllText(startup))["CurrentProject"]);
-                WaitFor(() => (string)((JArray)service.Get("MultiProcess/GetMultiProcessInfos")["data"]).Single()["status"] == "正在运行");
+                Func<JToken> main = () => ((JArray)service.Get("MultiProcess/GetMultiProcessInfos")["data"]).Single();
+                WaitFor(() => (string)main()["status"] == "正在运行");
+                service.Get("MultiProcess/DisableMainProgram");
+                WaitFor(() => service.RuntimeIds("/usr/MELLARIARunnerCore").Length == 0);
+                Assert.False((bool)main()["isEnable"]);
+                service.Post("MultiProcess/EnableProcessInfos", $"[\"{main()["id"]}\"]");
+                WaitFor(() => service.RuntimeIds("/usr/MELLARIARunnerCore").Length == 1);
 
                 service.Post("MultiProcess/EnableMultiProcess", "");
                 Assert.True((bool)service.Get("MultiProcess/GetMonitorConfig")["data"]["enableMultiProcess"]);
