@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using System.Net.Http;
 using System.Text;
 
 namespace ZALVIRIO.SCADC.MonitorCommon.Helper
@@ -46,13 +45,7 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Helper
             {
                 request.Headers.TryAddWithoutValidation(header.Key, header.Value);
             }
-            using var response = WebHelper.Client.Send(request);
-            var content = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-            if (!response.IsSuccessStatusCode)
-            {
-                throw new HttpRequestException($"{url}请求失败({(int)response.StatusCode})：{content}", null, response.StatusCode);
-            }
-            return content;
+            return WebHelper.SendText(request);
         }
     }
 }

@@ -9,7 +9,7 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Helper
     /// </summary>
     public static class WebHelper
     {
-        internal static readonly HttpClient Client = new HttpClient() { Timeout = TimeSpan.FromMinutes(5) };
+        private static readonly HttpClient Client = new HttpClient() { Timeout = TimeSpan.FromMinutes(5) };
 
         public static T Get<T>(string url)
         {
@@ -26,13 +26,21 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Helper
 
         private static T Send<T>(HttpRequestMessage request)
         {
+            return JsonConvert.DeserializeObject<T>(SendText(request));
+        }
+
+        /// <summary>
+        /// 发送请求，返回响应文本；非成功状态码抛出HttpRequestException
+        /// </summary>
+        internal static string SendText(HttpRequestMessage request)
+        {
             using var response = Client.Send(request);
             var content = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
             if (!response.IsSuccessStatusCode)
             {
                 throw new HttpRequestException($"{request.RequestUri}请求失败({(int)response.StatusCode})：{content}", null, response.StatusCode);
             }
-            return JsonConvert.DeserializeObject<T>(content);
+            return content;
         }
     }
 }
