@@ -48,6 +48,15 @@ namespace MonitorService.Tests
             Assert.Contains("srvB.dll", data);
             Assert.Contains("FileInfos.scfg", data);
             Assert.DoesNotContain("srvA.dll", data);
+
+            // a file listed under 根目录/Modules is still stored in ServerFiles itself
+            service.Post("api/FileServer/DelFileInfos", "[{\"fileName\":\"srvB.dll\",\"filePath\":\"根目录/Modules\"}]");
+            Assert.False(File.Exists(Path.Combine(service.WorkDir, "ServerFiles", "srvB.dll")));
+
+            // a file without its extra data is listed under the root
+            using var form = new MultipartFormDataContent { { new StringContent("c1"), "Files", "srvC.dll" } };
+            Assert.True((bool)JObject.Parse(service.Http.PostAsync("api/FileServer/UploadFiles", form).Result.Content.ReadAsStringAsync().Result)["isSuccess"]);
+            Assert.Equal("根目录", (string)((JArray)service.Get("api/FileServer/GetServerFileInfos")["data"]).Single(t => (string)t["fileName"] == "srvC.dll")["filePath"]);
         }
 
         [Fact]
@@ -68,6 +77,11 @@ namespace MonitorService.Tests
             Assert.False((bool)diff.Single(t => (string)t["fileName"] == "locSame.dll")["isDifference"]);
             Assert.True((bool)diff.Single(t => (string)t["fileName"] == "locNew.dll")["isDifference"]);
             Assert.Null((string)diff.Single(t => (string)t["fileName"] == "locAbsent.dll")["localFileMd5"]);
+            var fileInfos = Path.Combine(service.WorkDir, "Config", "FileInfos.scfg");
+            var saved = File.ReadAllText(fileInfos);
+            File.WriteAllText(fileInfos, "[{");
+            Assert.False((bool)service.Get($"File/GetDifferenceData?dir={dir}")["isSuccess"]);
+            File.WriteAllText(fileInfos, saved);
 
             Assert.True((bool)service.Post("File/UpdateFiles", new JObject { ["dir"] = dir, ["files"] = new JArray("locNew.dll") }.ToString())["isSuccess"]);
             Assert.Equal("new", File.ReadAllText(Path.Combine(dir, "Modules", "locNew.dll")));

@@ -275,6 +275,10 @@ namespace ZALVIRIO.SCADA.FileService.Controllers
 
 
                 }
+                else
+                {
+                    return new ApiResult() { IsSuccess = false, Msg = apiResult?.Msg ?? "获取文件服务器文件信息失败" };
+                }
                 result.IsSuccess = true;
                 result.Data = differenceList;
 
@@ -351,7 +355,7 @@ namespace ZALVIRIO.SCADA.FileService.Controllers
                         //启动升级帮助程序
                         int processId = GetMellariaProcessId(webApiPort);
 
-                        string url = $"http://localhost:7696/Iot/Upgrade?packagePath={filePath}&processId={processId}&programPath={dir}";
+                        string url = $"http://localhost:7696/Iot/Upgrade?packagePath={Uri.EscapeDataString(filePath)}&processId={processId}&programPath={Uri.EscapeDataString(dir)}";
                         ApiResult upgradeResult = WebHelper.Get<ApiResult>(url);
                         if (!upgradeResult.IsSuccess)
                         {

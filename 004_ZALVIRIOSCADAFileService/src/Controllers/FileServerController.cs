@@ -45,6 +45,11 @@ namespace ZALVIRIO.SCADA.FileService.Controllers
         private string _fileServerPath = string.Empty;
 
         /// <summary>
+        /// FileInfos.scfg的读改写一次只进行一个
+        /// </summary>
+        private static readonly SemaphoreSlim fileInfosLock = new SemaphoreSlim(1, 1);
+
+        /// <summary>
         /// 获取列表
         /// </summary>
         [HttpGet("GetServerFileInfos")]
@@ -92,6 +97,7 @@ namespace ZALVIRIO.SCADA.FileService.Controllers
         {
             try
             {
+                await fileInfosLock.WaitAsync();
                 var files = content.Files;
                 var extraData = content.ExtraData;
                 if (files == null || files.Count == 0)
@@ -132,14 +138,14 @@ namespace ZALVIRIO.SCADA.FileService.Controllers
                         version = FileVersionInfo.GetVersionInfo(filePath).FileVersion;
                         var md5Str = CommonHelper.GetMD5HashFromFile(filePath);
                         var find = fileList.FirstOrDefault(t => t.FileName == fileName);
-                        var newInfo = extraData.FirstOrDefault(t => t.FileName == fileName);
+                        var newInfo = extraData?.FirstOrDefault(t => t.FileName == fileName);
 
                         if (find != null)
                         {
                             find.MD5 = md5Str;
                             find.FileVersion = version;
                             find.AddUpdateDesc(newInfo?.Desc);
-                            find.FilePath = newInfo.FileDir;
+                            find.FilePath = newInfo?.FileDir ?? find.FilePath;
                         }
                         else
                         {
@@ -147,8 +153,8 @@ namespace ZALVIRIO.SCADA.FileService.Controllers
                             newfile.MD5 = md5Str;
                             newfile.FileName = fileName;
                             newfile.FileVersion = version;
-                            newfile.FilePath = newInfo.FileDir;
-                            newfile.AddUpdateDesc(newInfo.Desc);
+                            newfile.FilePath = newInfo?.FileDir ?? "根目录";
+                            newfile.AddUpdateDesc(newInfo?.Desc);
 
                             fileList.Add(newfile);
                         }
@@ -163,6 +169,10 @@ namespace ZALVIRIO.SCADA.FileService.Controllers
             {
                 return new ApiResult() { IsSuccess = false, Data = ex, Msg = ex.Message };
             }
+            finally
+            {
+                fileInfosLock.Release();
+            }
         }
 
         /// <summary>
@@ -175,7 +185,7 @@ namespace ZALVIRIO.SCADA.FileService.Controllers
 
             try
             {
-
+                fileInfosLock.Wait();
                 var serverInfos = GetFileInfos();
 
                 var delData = new List<FileDataInfo>();
@@ -186,8 +196,8 @@ namespace ZALVIRIO.SCADA.FileService.Controllers
                     if (find != null)
                     {
                         delData.Add(find);
-                        var filePath = item.FilePath.Replace("根目录", FileServerPath).Replace("\\", "/");
-                        filePath = Path.Combine(filePath, item.FileName).Replace("\\", "/");
+                        //文件服务器上的文件都存放在ServerFiles下
+                        var filePath = Path.Combine(FileServerPath, find.FileName).Replace("\\", "/");
 
                         if (System.IO.File.Exists(filePath))
                         {
@@ -208,6 +218,10 @@ namespace ZALVIRIO.SCADA.FileService.Controllers
             {
                 rt.IsSuccess = false;
                 rt.Msg = ex.Message;
+            }
+            finally
+            {
+                fileInfosLock.Release();
             }
 
             return rt;
@@ -247,6 +261,10 @@ namespace ZALVIRIO.SCADA.FileService.Controllers
                     {
                         var target = t.FilePath.Replace("根目录", targetDir).Replace("\\", "/");
                         target = Path.Combine(target, t.FileName).Replace("\\", "/");
+                        if (!Path.GetFullPath(target).Replace("\\", "/").StartsWith(targetDir + "/"))
+                        {
+                            throw new Exception("文件路径无效：" + t.FilePath);
+                        }
 
                         sourceFilePath.Add(sourceFile);
                         targetFilePath.Add(target);
