@@ -19,22 +19,29 @@ namespace MonitorServiceAspnet
             var connectionLists = ClientMap.Values;
             foreach (var connections in connectionLists)
             {
-                connections.Remove(Context.ConnectionId);
+                lock (connections)
+                {
+                    connections.Remove(Context.ConnectionId);
+                }
             }
             return base.OnDisconnectedAsync(exception);
         }
 
         public Task SendLog(int port, SignalRMsg msg)
         {
-            return Task.Run(() =>
+            return Task.Run(async () =>
             {
                 if (ClientMap.ContainsKey(port))
                 {
-                    var targets = ClientMap[port].Where(t => t != Context.ConnectionId).ToList();
+                    List<string> targets;
+                    lock (ClientMap[port])
+                    {
+                        targets = ClientMap[port].Where(t => t != Context.ConnectionId).ToList();
+                    }
                     if (targets?.Count > 0)
                     {
                         var proxy = Clients.Clients(targets);
-                        proxy.SendAsync("ReceiveData", msg);
+                        await proxy.SendAsync("ReceiveData", msg);
                     }
                 }
                 else
@@ -49,14 +56,17 @@ namespace MonitorServiceAspnet
             NLogHelper.Info($"接收{port}的注册请求");
             if (ClientMap.ContainsKey(port))
             {
-                if (!ClientMap[port].Contains(Context.ConnectionId))
+                lock (ClientMap[port])
                 {
-                    ClientMap[port].Add(Context.ConnectionId);
+                    if (!ClientMap[port].Contains(Context.ConnectionId))
+                    {
+                        ClientMap[port].Add(Context.ConnectionId);
+                    }
                 }
             }
-            else
+            else if (!ClientMap.TryAdd(port, new List<string>() { Context.ConnectionId }))
             {
-                ClientMap.TryAdd(port, new List<string>() { Context.ConnectionId });
+                Register(port);//其他连接同时注册了该端口，加入其列表
             }
         }
 

@@ -254,16 +254,16 @@ namespace MonitorServiceAspnet
             if (IsMultiProcess)
             {
                 osCommand.StopProcessById(id.Value);
-                while (GetMellariaProcessId(processPath) != null)  //关闭进程 再启动
-                { Thread.Sleep(1000); }
+                for (var i = 0; GetMellariaProcessId(processPath) != null; i++)  //关闭进程 再启动，最多等30秒
+                { if (i == 30) { NLogHelper.Warn(processPath + " 30秒内未停止，取消重启"); return; } Thread.Sleep(1000); }
                 processPath = Path.Combine(processPath, MELLARIA);  
                 osCommand.StartProcess(processPath); //启动
             }
             else
             {
-                osCommand.StopService(MELLARIA);  //重启服务   关闭进程 再启动
-                while (GetMellariaProcessId(processPath) != null)
-                { Thread.Sleep(1000); }
+                osCommand.StopService(MELLARIA);  //重启服务   关闭进程 再启动，最多等30秒
+                for (var i = 0; GetMellariaProcessId(processPath) != null; i++)
+                { if (i == 30) { NLogHelper.Warn(processPath + " 30秒内未停止，取消重启"); return; } Thread.Sleep(1000); }
                 osCommand.StartService(MELLARIA);
             }
         }
@@ -483,7 +483,7 @@ namespace MonitorServiceAspnet
                     finally
                     {
                         await Task.Delay(5 * 1000);   //5000毫秒
-                        await MonitorIOTTask();
+                        MonitorIOTTask();
 
                     }
                 }

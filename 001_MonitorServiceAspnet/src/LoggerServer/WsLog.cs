@@ -12,6 +12,10 @@ namespace MonitorServiceAspnet.LoggerServer
         private readonly WsLogService _wsLogService;
         private readonly CancellationToken _ct;
         /// <summary>
+        /// 同一个WebSocket一次只能有一个发送
+        /// </summary>
+        private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
+        /// <summary>
         /// 连接ID
         /// </summary>
         public string Id { get; private set; }
@@ -109,6 +113,7 @@ namespace MonitorServiceAspnet.LoggerServer
 
         public async void Send(string msg)
         {
+            await _sendLock.WaitAsync();
             try
             {
                 var buffer = Encoding.UTF8.GetBytes(msg);
@@ -119,6 +124,10 @@ namespace MonitorServiceAspnet.LoggerServer
             {
                 NLogHelper.Info($"{Id} {Port}发送消息出错: {ex}");
             }
+            finally
+            {
+                _sendLock.Release();
+            }
 
         }
 
@@ -127,9 +136,7 @@ namespace MonitorServiceAspnet.LoggerServer
             try
             {
                 var msg = JsonConvert.SerializeObject(logMsgModel);
-                var buffer = Encoding.UTF8.GetBytes(msg);
-                var segment = new ArraySegment<byte>(buffer);
-                _ws.SendAsync(segment, WebSocketMessageType.Text, true, _ct);
+                Send(msg);
             }
             catch (Exception ex)
             {

@@ -39,21 +39,23 @@ namespace MonitorServiceAspnet.LoggerServer
                 WsLog wslog = null;
                 _wsMap.Remove(id, out wslog);
                 NLogHelper.Info($"取消订阅 id {id}  port {wslog.Port}");
-                // Removing a sender only drops its port entry; subscribers of that port are not
-                // told.
-                if (wslog.IsSender)
+                // Removing a sender only drops its own port entry (a newer sender of the port
+                // stays); subscribers of that port are not told.
+                lock (_subMap)
                 {
-                    WsLog sender;
-                    _senderMap.TryRemove(wslog.Port, out sender);
-                }
-                else if (_subMap.ContainsKey(wslog.Port) && _subMap[wslog.Port].Contains(wslog))
-                {
-                    _subMap[wslog.Port].Remove(wslog);
-                    if (_subMap[wslog.Port].Count == 0)
+                    if (wslog.IsSender)
                     {
-                        // When the last subscriber of a port leaves, that port's sender gets
-                        // has_sub=false so it knows nobody is listening.
-                        StopSend(wslog.Port);
+                        _senderMap.TryRemove(new KeyValuePair<int, WsLog>(wslog.Port, wslog));
+                    }
+                    else if (_subMap.ContainsKey(wslog.Port) && _subMap[wslog.Port].Contains(wslog))
+                    {
+                        _subMap[wslog.Port].Remove(wslog);
+                        if (_subMap[wslog.Port].Count == 0)
+                        {
+                            // When the last subscriber of a port leaves, that port's sender gets
+                            // has_sub=false so it knows nobody is listening.
+                            StopSend(wslog.Port);
+                        }
                     }
                 }
 
@@ -122,11 +124,14 @@ namespace MonitorServiceAspnet.LoggerServer
         public void RegisterSub(WsLog wslog)
         {
             // The list for a port is created when its first subscriber arrives.
-            if (!_subMap.ContainsKey(wslog.Port))
+            lock (_subMap)
             {
-                _subMap.TryAdd(wslog.Port, new List<WsLog>());
+                if (!_subMap.ContainsKey(wslog.Port))
+                {
+                    _subMap.TryAdd(wslog.Port, new List<WsLog>());
+                }
+                _subMap[wslog.Port].Add(wslog);
             }
-            _subMap[wslog.Port].Add(wslog);
         }
 
         /// <summary>
@@ -139,7 +144,12 @@ namespace MonitorServiceAspnet.LoggerServer
             // Messages for a port without subscribers are dropped.
             if (_subMap.ContainsKey(port))
             {
-                foreach (var wslog in _subMap[port])
+                List<WsLog> subs;
+                lock (_subMap)
+                {
+                    subs = _subMap[port].ToList();
+                }
+                foreach (var wslog in subs)
                 {
                     wslog.SendAsync(logMsg);
                 }
