@@ -25,6 +25,7 @@ namespace MonitorService.Tests
             var other = service.MakeProject("addB", 8113);
             Assert.Equal("工程路径不存在", (string)service.Add("addB", service.WorkDir, 8113)["msg"]);
             Assert.Equal("WebApi端口必填", (string)service.Add("addB", other, 0)["msg"]);
+            Assert.Equal("端口范围1-65535", (string)service.Add("addB", other, 70000)["msg"]);
             Assert.Equal("当前目录存在相同的文件名称，请重新命名", (string)service.Add("addA", other, 8113)["msg"]);
             Assert.Equal("WebApi端口重复", (string)service.Add("addB", other, 8112)["msg"]);
             Assert.Equal("工程路径重复", (string)service.Add("addB", project, 8113)["msg"]);

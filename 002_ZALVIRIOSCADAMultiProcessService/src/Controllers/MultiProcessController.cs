@@ -255,7 +255,7 @@ namespace ZALVIRIO.SCADA.MultiProcessService.Controllers
                 var registerInfo = _registerService.GetAllRegisterInfos().FirstOrDefault(t => !string.IsNullOrWhiteSpace(t.ProcessPath) && t.ProcessPath.Trim().Replace("\\", "/").ToLower() == processPath.Trim().Replace(@"\\", "/").Replace(@"\", "/").ToLower()) ?? throw new Exception($"找不到路径为{processPath}的进程注册信息");
                 if (registerInfo.Id != null)
                 {
-                    DisableProcessInfos(new string[] { registerInfo.Id });
+                    _registerService.DisableProcessInfos(new string[] { registerInfo.Id });
                 }
             }
             catch (Exception e)
@@ -378,7 +378,7 @@ namespace ZALVIRIO.SCADA.MultiProcessService.Controllers
                     var startUp = new StartUp(tempPath);
                     File.WriteAllText(Path.Combine(registerInfo.ProcessPath, "Startup.syscfg"), JsonConvert.SerializeObject(startUp));
 
-                    EnableProcessInfos(new string[] { registerInfo.Id });
+                    _registerService.EnableProcessInfos(new string[] { registerInfo.Id });
                     osCommand.StopService("MELLARIARun");
                     return new ApiResult()
                     {
@@ -568,7 +568,7 @@ namespace ZALVIRIO.SCADA.MultiProcessService.Controllers
                 throw new Exception("工程路径重复");
             }
 
-            if (item.EditWebApiPort < 0 && item.EditWebApiPort > 65535)
+            if (item.EditWebApiPort < 1 || item.EditWebApiPort > 65535)
             {
                 throw new Exception("端口范围1-65535");
             }
