@@ -173,6 +173,16 @@ namespace MonitorService.Tests
             Assert.InRange(ts, DateTimeOffset.UtcNow.AddMinutes(-2).ToUnixTimeMilliseconds(), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
             WaitFor(() => (bool)service.Info("drive")["isEnable"] && service.RuntimeIds("drive").Length == 1);
             service.Enable("drive", false);
+
+            // a driver file that cannot be copied is reported as a failure
+            var locked = Path.Combine(service.WorkDir, "driveLocked");
+            Directory.CreateDirectory(Path.Combine(locked, "DriveUpdateTemp"));
+            Directory.CreateDirectory(Path.Combine(locked, "Drivers", "Locked.dll"));
+            File.WriteAllText(Path.Combine(locked, "DriveUpdateTemp", "Locked.dll"), "v2");
+            var body = new JObject { ["SourcePath"] = Path.Combine(locked, "DriveUpdateTemp"), ["TargetPath"] = Path.Combine(locked, "Drivers"), ["UpdateResPath"] = locked };
+            service.Http.PostAsync("MultiProcess/DriveUpdate", new StringContent(body.ToString(), System.Text.Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+            WaitFor(() => File.Exists(Path.Combine(locked, "response")));
+            Assert.Equal("400", (string)JObject.Parse(File.ReadAllText(Path.Combine(locked, "response")))["data"]["params"]["code"]);
         }
     }
 }

@@ -108,7 +108,7 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Helper
                     finally
                     {
                         await Task.Delay(5000);
-                        await ReconnectTask();
+                        ReconnectTask();
                     }
                 }
             });

@@ -27,8 +27,8 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Models
             // Blocks the calling thread for the whole run, including both waits.
             Task.Delay(1000).Wait();
             RegisterInfo registerInfo = null;
-            // The report starts with code 201 and progress 100; only a failure outside the
-            // per-file copy changes it to 400.
+            // The report starts with code 201 and progress 100; any failure, a single file's
+            // copy included, changes it to 400.
             IOTResponseModel ackResult = new IOTResponseModel(Reporter, RequestID, process: 100, code:"201" ,
                 funType: "DriveUpgradeAck");
             try
@@ -72,15 +72,18 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Models
                             var fileName = Path.GetFileName(file);
                             var tempPath = Path.Combine(TargetPath, fileName);
                             // Each file is overwritten in the target, then removed from the
-                            // source. A failed file is only logged, so the report can still say
-                            // 201 when some files were not copied.
+                            // source. A failed file turns the report to 400; the other files are
+                            // still copied.
                             File.Copy(file, tempPath, true);
                             NLogHelper.Info("升级驱动：" + tempPath);
                             File.Delete(file);
                         }
                         catch (Exception ex)
                         {
-                            NLogHelper.Error($"驱动升级{file}失败：{ex}");
+                            string errMsg = $"驱动升级{file}失败：{ex}";
+                            NLogHelper.Error(errMsg);
+                            ackResult.Data.Params["code"] = "400";
+                            ackResult.Data.Params["error"] = errMsg;
                         }
                     }
                 }

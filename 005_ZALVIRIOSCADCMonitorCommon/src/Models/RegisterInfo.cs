@@ -210,7 +210,7 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Models
                 var data = CommonHelper.LoadJsonConfig<JObject>(sysFilePath);
 
                 var defaultProjectPath = data["DefaultProject"].ToString();
-                var projectPath = data["CurrentProject"].ToString();
+                var projectPath = data["CurrentProject"]?.ToString();
 
                 var currentProjectPath = string.IsNullOrEmpty(projectPath) ? defaultProjectPath : projectPath;
 

@@ -19,8 +19,9 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Services
         private string ConfigPath = string.Empty;
         private List<RegisterInfo> RegisterSource = new List<RegisterInfo>();
         /// <summary>
-        /// The loader keys this dictionary by Id, but RegisterMELLARIA, UpdateRegisterMELLARIAInfo and
-        /// RevokedMELLARIA use ProcessPath as the key; the two kinds of key share one map.
+        /// The loader keys this dictionary by Id, but RegisterMELLARIA and UpdateRegisterMELLARIAInfo
+        /// use ProcessPath as the key; the two kinds of key share one map, and RevokedMELLARIA removes
+        /// an entry under whichever key it has.
         /// </summary>
         private ConcurrentDictionary<string, RegisterInfo> RegisterInfoDictionary = new ConcurrentDictionary<string, RegisterInfo>();
         /// <summary>
@@ -29,6 +30,10 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Services
         /// </summary>
         private readonly ConcurrentDictionary<string, ConcurrentDictionary<long, int?>> taskDic = new ConcurrentDictionary<string, ConcurrentDictionary<long, int?>>();
         private MonitorConfig _monitorConfig;
+        /// <summary>
+        /// 查找主程序安装路径的后台循环，同一时间只运行一个
+        /// </summary>
+        private Task installPathTask;
 
         public ConcurrentDictionary<string, ConcurrentDictionary<long, int?>> GetTaskDic() => taskDic;
         public RegisterService()
@@ -56,27 +61,27 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Services
                         {
                             this.RegisterInfoDictionary.TryAdd(t.Id, t);
                         }
-                        if (t.IsMainProgram)
+                        if (t.IsMainProgram && (installPathTask == null || installPathTask.IsCompleted))
                         {
-                            // The background loop runs for each load that finds a main program,
-                            // and loads happen after every save, so several of these loops can be
-                            // running at once for different objects.
-                            Task.Run(() =>
+                            // Loads happen after every save, so the one background loop works on
+                            // the main program of the latest load on each pass.
+                            installPathTask = Task.Run(() =>
                             {
                                 // The loop stops only when an install path is found; until then
                                 // the configured path is kept, or a default is filled in if it is
                                 // empty, and it retries every 60 seconds.
                                 while (true)
                                 {
+                                    var main = GetMainProgramRegisterInfo() ?? t;
                                     var res = CommonHelper.GetInstallPath();
                                     if (!string.IsNullOrEmpty(res))
                                     {
-                                        t.ProcessPath = res;
+                                        main.ProcessPath = res;
                                         break;
                                     }
-                                    if (string.IsNullOrEmpty(t.ProcessPath))
+                                    if (string.IsNullOrEmpty(main.ProcessPath))
                                     {
-                                        t.ProcessPath = CommonHelper.GetDefaultMainMainPath();
+                                        main.ProcessPath = CommonHelper.GetDefaultMainMainPath();
                                     }
                                     NLogHelper.Info("未获取到SMDC注册表路径，60s后重试");
                                     Task.Delay(60000).Wait();
@@ -89,13 +94,14 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Services
                 {
                     NLogHelper.Error("进程注册信息ProcessConfig.json加载失败：" + ex);
 
-                    // On a parse failure the backup replaces the main file, but the in-memory
-                    // register stays as it was until the next load reads the restored file.
+                    // On a parse failure the backup replaces the main file and is loaded at once;
+                    // it is moved, not copied, so a backup that fails too is not tried again.
                     var copyPath = ConfigPath + ".bak";
                     if (File.Exists(copyPath))
                     {
                         NLogHelper.Error("还原ProcessConfig.json文件");
-                        File.Copy(copyPath, ConfigPath, true);
+                        File.Move(copyPath, ConfigPath, true);
+                        RegisterInfoDictionaryInit();
                     }
                 }
             }
@@ -142,8 +148,11 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Services
         public void RegisterMELLARIA(int processId, string processPath, string projectPath, int port)
         {
             var value = new RegisterInfo();
+            value.Id = Guid.NewGuid().ToString("N");
             value.ProcessId = processId;
             value.ProcessPath = processPath.Replace("\\", "/");
+            value.EditProjectPath = projectPath;
+            value.EditWebApiPort = port;
             if (!this.RegisterInfoDictionary.ContainsKey(value.ProcessPath))
             {
                 this.RegisterInfoDictionary.TryAdd(value.ProcessPath, value);
@@ -173,7 +182,7 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Services
             var removeTarget = GetRegisterInfoById(id);
             if (removeTarget != null)
             {
-                this.RegisterInfoDictionary.TryRemove(removeTarget.ProcessPath, out _);
+                this.RegisterInfoDictionary.TryRemove(this.RegisterInfoDictionary.First(t => t.Value == removeTarget));
             }
             else
             {

@@ -174,7 +174,7 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Services
 
                 var data = CommonHelper.LoadJsonConfig<JObject>(sysFilePath);
                 var defaultProjectPath = data["DefaultProject"].ToString();
-                var projectPath = data["CurrentProject"].ToString();
+                var projectPath = data["CurrentProject"]?.ToString();
                 // CurrentProject wins when it is set; DefaultProject is used only when
                 // CurrentProject is empty.
                 var currentProjectPath = string.IsNullOrEmpty(projectPath) ? defaultProjectPath : projectPath;
