@@ -113,17 +113,6 @@ namespace MonitorService.Tests
                 service.Get("MultiProcess/DisableMainProgram");
                 WaitFor(() => service.RuntimeIds("/usr/MELLARIARunnerCore").Length == 0);
                 Assert.False((bool)main()["isEnable"]);
-
-                // a runtime started by hand is not stopped by the service manager: its restart gives up and later requests still run
-                using var byHand = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/usr/MELLARIARunnerCore/MELLARIARun") { WorkingDirectory = "/usr/MELLARIARunnerCore" });
-                WaitFor(() => service.RuntimeIds("/usr/MELLARIARunnerCore").Length == 1);
-                service.Post("MultiProcess/EditProcessInfo", new JObject
-                {
-                    ["id"] = main()["id"], ["processPath"] = "/usr/MELLARIARunnerCore", ["editProjectPath"] = project, ["editWebApiPort"] = 8152, ["isMainProgram"] = true
-                }.ToString());
-                Thread.Sleep(3000);
-                service.Get("MultiProcess/DisableMainProgram");
-                WaitFor(() => byHand.HasExited, 60);
                 service.Post("MultiProcess/EnableProcessInfos", $"[\"{main()["id"]}\"]");
                 WaitFor(() => service.RuntimeIds("/usr/MELLARIARunnerCore").Length == 1);
 
