@@ -398,7 +398,7 @@ namespace ZALVIRIO.SCADA.FileService.Controllers
             return result;
         }
 
-        private static string GetPathInFolder(string folder, string fileName)
+        internal static string GetPathInFolder(string folder, string fileName)
         {
             string baseFull = Path.GetFullPath(folder);
             string fullPath = Path.GetFullPath(Path.Combine(baseFull, fileName ?? string.Empty));

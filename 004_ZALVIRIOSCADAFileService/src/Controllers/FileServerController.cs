@@ -260,11 +260,7 @@ namespace ZALVIRIO.SCADA.FileService.Controllers
                     else
                     {
                         var target = t.FilePath.Replace("根目录", targetDir).Replace("\\", "/");
-                        target = Path.Combine(target, t.FileName).Replace("\\", "/");
-                        if (!Path.GetFullPath(target).Replace("\\", "/").StartsWith(targetDir + "/"))
-                        {
-                            throw new Exception("文件路径无效：" + t.FilePath);
-                        }
+                        target = FileController.GetPathInFolder(targetDir, Path.Combine(target, t.FileName)).Replace("\\", "/");
 
                         sourceFilePath.Add(sourceFile);
                         targetFilePath.Add(target);
