@@ -1,5 +1,5 @@
 // Stand-in for the Topshelf service host, which no package registry here serves.
-// Only the members that 003_MonitorWinService/src/Program.cs calls: it constructs the service,
+// Only the members that MonitorWinService/src/Program.cs calls: it constructs the service,
 // starts it, waits for Ctrl+C or SIGTERM, then stops it. No OS service installation.
 using System.Runtime.InteropServices;
 using Topshelf.HostConfigurators;
