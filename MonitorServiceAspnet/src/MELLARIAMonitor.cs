@@ -1,4 +1,5 @@
 using ZALVIRIO.SCADC.MonitorCommon;
+using ZALVIRIO.SCADC.MonitorCommon.Enums;
 using ZALVIRIO.SCADC.MonitorCommon.Helper;
 using ZALVIRIO.SCADC.MonitorCommon.Interface;
 using ZALVIRIO.SCADC.MonitorCommon.Models;
@@ -207,18 +208,18 @@ namespace MonitorServiceAspnet
             {
                 switch (editStatus.GetValueOrDefault())
                 {
-                    case -1:
-                    case 2:
+                    case (int)EditStatusEnum.Disable:
+                    case (int)EditStatusEnum.Delete:
                         NLogHelper.Info($"停止进程：{processPath}  status:{editStatus}");
 
                         StopMellaria(processPath);
                         return;
-                    case 1:
+                    case (int)EditStatusEnum.Normal:
                         NLogHelper.Info("启动进程：" + processPath);
 
                         StartMellaria(processPath);
                         return;
-                    case 3:
+                    case (int)EditStatusEnum.Edit:
                         RestartMellaria(processPath);
                         return;
                 }
@@ -402,7 +403,7 @@ namespace MonitorServiceAspnet
                                             item.Status = "停止";
 
                                             item.ProcessId = null;
-                                            registerService.GetTaskDic().GetOrAdd(item.ProcessPath, new ConcurrentDictionary<long, int?>())[DateTime.Now.Ticks] = 1;    //重新启动
+                                            registerService.GetTaskDic().GetOrAdd(item.ProcessPath, new ConcurrentDictionary<long, int?>())[DateTime.Now.Ticks] = (int)EditStatusEnum.Normal;    //重新启动
                                             isChangeStatus = true;
                                         }
                                     }

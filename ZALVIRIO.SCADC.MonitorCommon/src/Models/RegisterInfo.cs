@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using ZALVIRIO.SCADC.MonitorCommon.Enums;
 using ZALVIRIO.SCADC.MonitorCommon.Helper;
 using System;
 using System.IO;
@@ -105,11 +106,11 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Models
             get
             {
                 // A delete or restart in progress is shown in place of the enable state.
-                if (EditStatus == 2)
+                if (EditStatus == (int)EditStatusEnum.Delete)
                 {
                     return "删除中";
                 }
-                if (EditStatus == 3)
+                if (EditStatus == (int)EditStatusEnum.Edit)
                 {
                     return "重启中";
                 }
