@@ -116,8 +116,8 @@ namespace MonitorServiceAspnet
         {
             try
             {
-                var app = registerService.GetMonitorConfig();
-                if (app.EnableMultiProcess == true)
+                var config = registerService.GetMonitorConfig();
+                if (config.EnableMultiProcess == true)
                 {
                     NLogHelper.Warn("启动多进程");
                     registerService.EnableMultiProcess();
@@ -329,9 +329,9 @@ namespace MonitorServiceAspnet
                         {
                             if (processPath==item.ProcessPath)   //比对进程的路径
                             {
-                                var requestUri1 = $"http://localhost:{item.WebApiPort}/dataService/webapi/IOTService/ExitRunner";
-                                NLogHelper.Error("开始停止进程" + item.ProjectName + " url:" + requestUri1);                 
-                                var webhelper = new WebApiHelper(requestUri1);//通知自动返回的地址
+                                var requestUri = $"http://localhost:{item.WebApiPort}/dataService/webapi/IOTService/ExitRunner";
+                                NLogHelper.Error("开始停止进程" + item.ProjectName + " url:" + requestUri);                 
+                                var webhelper = new WebApiHelper(requestUri);//通知自动返回的地址
                                 webhelper.POST<string>();//向Runner发送停止命令
                                 continue;
                             }
@@ -449,23 +449,23 @@ namespace MonitorServiceAspnet
                             var regs = registerService.GetAllRegisterInfos();
                             foreach (var reg in regs)
                             {
-                                var projPath = reg.ProcessPath;  //获取到进程的路径
-                                if (!string.IsNullOrWhiteSpace(projPath))  //进程路径不能为空才能执行操作
+                                var processPath = reg.ProcessPath;  //获取到进程的路径
+                                if (!string.IsNullOrWhiteSpace(processPath))  //进程路径不能为空才能执行操作
                                 {
                                     //进程已启用
                                     if (reg.IsEnable)
                                     {
-                                        if (!iiotTaskDic.ContainsKey(projPath))   //多进程任务正在进行 则不会重复开启任务
+                                        if (!iiotTaskDic.ContainsKey(processPath))   //多进程任务正在进行 则不会重复开启任务
                                         {
-                                            iiotTaskDic[projPath] = MonitorIOT(reg);
+                                            iiotTaskDic[processPath] = MonitorIOT(reg);
                                         }
                                     }
                                     else
                                     {
                                         //停止已禁用的进程IIOT任务
-                                        if (iiotTaskDic.ContainsKey(projPath))
+                                        if (iiotTaskDic.ContainsKey(processPath))
                                         {
-                                            iiotTaskDic.TryRemove(projPath, out var task);
+                                            iiotTaskDic.TryRemove(processPath, out var task);
                                         }
                                     }
                                 }
@@ -549,28 +549,28 @@ namespace MonitorServiceAspnet
             {
                 string url = $"http://localhost:{webApiPort}/dataService/webapi/IOTService/MqttIsConnected/1";
                 //最多检测10次，每次间隔3秒
-                bool q = false;
-                int s = 0;
+                bool status = false;
+                int i = 0;
                 do
                 {
                     try
                     {
-                        q = WebHelper.Post<bool>(url);
-                        if (!q)
+                        status = WebHelper.Post<bool>(url);
+                        if (!status)
                         {
                             Thread.Sleep(3000);
-                            s++;
+                            i++;
                         }
                     }
                     catch (Exception ex)
                     {
                         //"由于目标计算机积极拒绝，无法连接"
                         Thread.Sleep(3000);
-                        s++;
+                        i++;
                     }
                 }
-                while (!q && s < 10);
-                return q;
+                while (!status && i < 10);
+                return status;
             }
             catch (Exception ex)
             {

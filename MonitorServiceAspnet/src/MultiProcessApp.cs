@@ -24,11 +24,11 @@ namespace MonitorServiceAspnet
         {
             multiThread = new Thread(() =>
             {
-                var ub = WebApplication.CreateBuilder();
-                ub.WebHost.UseUrls("http://*:7695");
-                ub.Services.AddEndpointsApiExplorer();
-                ub.Services.AddSwaggerGen();
-                app = ub.Build();
+                var builder = WebApplication.CreateBuilder();
+                builder.WebHost.UseUrls("http://*:7695");
+                builder.Services.AddEndpointsApiExplorer();
+                builder.Services.AddSwaggerGen();
+                app = builder.Build();
                 // 开启静态文件访问
                 if (Directory.Exists(webDir))
                 {
@@ -56,9 +56,9 @@ namespace MonitorServiceAspnet
             {
                 try
                 {
-                    var ub = WebApplication.CreateBuilder();
-                    ub.WebHost.UseUrls("http://*:7675");
-                    mellariaApp = ub.Build();
+                    var builder = WebApplication.CreateBuilder();
+                    builder.WebHost.UseUrls("http://*:7675");
+                    mellariaApp = builder.Build();
                     // 开启静态文件访问
                     string dir = Path.Combine(Environment.CurrentDirectory, "SMDCUI");
                     if (Directory.Exists(dir))

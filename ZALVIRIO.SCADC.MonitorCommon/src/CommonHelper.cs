@@ -65,7 +65,7 @@ namespace ZALVIRIO.SCADC.MonitorCommon
         /// 主程序默认目录，当未启动过主程序时使用
         /// </summary>
         /// <returns></returns>
-        public static string GetDefaultMainMainPath()
+        public static string GetDefaultMainPath()
         {
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {

@@ -24,12 +24,12 @@ namespace ZALVIRIO.SCADA.FileService.Controllers
     {
         IRegisterService _registerService;
         private IUpdateService _updateService;
-        private IOSCommand oSCommand;
+        private IOSCommand osCommand;
         public FileController(IRegisterService registerService,IUpdateService updateService)
         {
             _registerService = registerService;
             _updateService = updateService;
-            this.oSCommand = BaseCommand.GetOSCommand();
+            this.osCommand = BaseCommand.GetOSCommand();
         }
 
 
@@ -56,13 +56,13 @@ namespace ZALVIRIO.SCADA.FileService.Controllers
 
 
                         // 本地文件路径
-                        var vFilePath = Path.Combine(Environment.CurrentDirectory, "tmpUploads");
-                        var filePath = Path.Combine(vFilePath,filename).Replace("\\", "/");
-                        vFilePath =vFilePath.Replace("\\", "/");
+                        var uploadDir = Path.Combine(Environment.CurrentDirectory, "tmpUploads");
+                        var filePath = Path.Combine(uploadDir,filename).Replace("\\", "/");
+                        uploadDir =uploadDir.Replace("\\", "/");
                         //创建文件夹
-                        if (!Directory.Exists(vFilePath))
+                        if (!Directory.Exists(uploadDir))
                         {
-                            Directory.CreateDirectory(vFilePath);
+                            Directory.CreateDirectory(uploadDir);
                         }
                         //删除原文件
                         if (System.IO.File.Exists(filePath))
@@ -350,7 +350,7 @@ namespace ZALVIRIO.SCADA.FileService.Controllers
                     int webApiPort = _updateService.GetWebApiPort(dir);
 
                     //如果是smdc 1.1 则远程更新
-                    if(oSCommand.IsMELLARIA11())
+                    if(osCommand.IsMELLARIA11())
                     {
                         //启动升级帮助程序
                         int processId = GetMellariaProcessId(webApiPort);
@@ -364,16 +364,16 @@ namespace ZALVIRIO.SCADA.FileService.Controllers
                     }
                     else
                     {
-                        oSCommand.StopProcess("MELLARIADev", dir);
-                        oSCommand.StopProcess("MELLARIARun", dir);
-                        oSCommand.StopProcess("MELLARIAListener", dir);
+                        osCommand.StopProcess("MELLARIADev", dir);
+                        osCommand.StopProcess("MELLARIARun", dir);
+                        osCommand.StopProcess("MELLARIAListener", dir);
                         UpgradeHelper helper = new UpgradeHelper(dir);
                   
 
                         helper.BackupFile(files);
                         helper.UpdateProcessByPackage(filePath);
                         string runFilePath = Path.Combine(dir, "MELLARIARun");
-                        oSCommand.StartProcess(runFilePath);
+                        osCommand.StartProcess(runFilePath);
                     }
                     
 

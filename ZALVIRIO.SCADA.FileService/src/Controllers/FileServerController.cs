@@ -73,8 +73,8 @@ namespace ZALVIRIO.SCADA.FileService.Controllers
                 {
                     rts = JsonConvert.DeserializeObject<List<FileDataInfo>>(content);
                 }
-                var defaultS = GetDefaultFileInfos();
-                rts = rts.UnionBy(defaultS, p => p.FileName).ToList();
+                var defaultInfos = GetDefaultFileInfos();
+                rts = rts.UnionBy(defaultInfos, p => p.FileName).ToList();
                 rt.Data = rts;
             }
             catch (Exception ex)

@@ -60,9 +60,9 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Helper
 
                 return res.Result["data"]["token"].ToString();
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
-                throw new Exception($"获取IOT平台的MToken信息失败({ip}:{port})，IOT服务器、端口无效，请检查配置，错误信息：{e1}");
+                throw new Exception($"获取IOT平台的MToken信息失败({ip}:{port})，IOT服务器、端口无效，请检查配置，错误信息：{ex}");
             }
         }
 
@@ -161,11 +161,11 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Helper
 
                 return res.Result["data"].ToString();
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
-                NLogHelper.Warn($"获取IOT平台MQTT信息失败({ip}:{port})：{e1}");
+                NLogHelper.Warn($"获取IOT平台MQTT信息失败({ip}:{port})：{ex}");
                 NLogHelper.Warn("请求参数：" + Newtonsoft.Json.JsonConvert.SerializeObject(req));
-                throw new Exception($"获取IOT平台的Mqtt服务器地址信息失败({ip}:{port})，IOT服务器、端口无效，请检查配置，错误信息：{e1}");
+                throw new Exception($"获取IOT平台的Mqtt服务器地址信息失败({ip}:{port})，IOT服务器、端口无效，请检查配置，错误信息：{ex}");
 
             }
         }
@@ -203,11 +203,11 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Helper
 
                 return res.Result["data"].ToString();
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
-                NLogHelper.Warn($"获取IOT平台Loki信息失败({_ip}:{_port})：{e1}");
+                NLogHelper.Warn($"获取IOT平台Loki信息失败({_ip}:{_port})：{ex}");
                 NLogHelper.Warn("请求参数：" + Newtonsoft.Json.JsonConvert.SerializeObject(req));
-                throw new Exception($"获取IOT平台Loki信息失败({_ip}:{_port})，IOT服务器、端口无效，请检查配置，错误信息：{e1}");
+                throw new Exception($"获取IOT平台Loki信息失败({_ip}:{_port})，IOT服务器、端口无效，请检查配置，错误信息：{ex}");
 
             }
         }

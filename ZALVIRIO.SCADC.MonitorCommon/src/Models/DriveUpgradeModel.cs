@@ -70,12 +70,12 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Models
                         try
                         {
                             var fileName = Path.GetFileName(file);
-                            var tempPath = Path.Combine(TargetPath, fileName);
+                            var targetFile = Path.Combine(TargetPath, fileName);
                             // Each file is overwritten in the target, then removed from the
                             // source. A failed file turns the report to 400; the other files are
                             // still copied.
-                            File.Copy(file, tempPath, true);
-                            NLogHelper.Info("升级驱动：" + tempPath);
+                            File.Copy(file, targetFile, true);
+                            NLogHelper.Info("升级驱动：" + targetFile);
                             File.Delete(file);
                         }
                         catch (Exception ex)

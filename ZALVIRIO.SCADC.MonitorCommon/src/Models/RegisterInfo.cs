@@ -247,12 +247,12 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Models
                 var dataModel = JsonConvert.DeserializeObject<JObject>(File.ReadAllText(dataModuleFile));
                 
                 // Takes the first data link named exactly "WebAPILink".
-                JToken web_Model = dataModel["DataLinks"].Where(t => t["Name"].ToString() == "WebAPILink").FirstOrDefault();
-                if (web_Model == null)
+                JToken webApiLink = dataModel["DataLinks"].Where(t => t["Name"].ToString() == "WebAPILink").FirstOrDefault();
+                if (webApiLink == null)
                 {
                     throw new Exception("WebApi配置信息不存在");
                 }
-                return Convert.ToInt32(web_Model["LinkConfig"]["Port"].ToString());
+                return Convert.ToInt32(webApiLink["LinkConfig"]["Port"].ToString());
             }
             catch (Exception ex)
             {

@@ -35,11 +35,11 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Services
             try
             {
                 var address = IIOTHelper.GetMqttAddress(clientId, ip, port);
-                var ip1 = address.Split(":")[0];
-                var port1 = Convert.ToInt32(address.Split(":")[1]);
+                var mqttIp = address.Split(":")[0];
+                var mqttPort = Convert.ToInt32(address.Split(":")[1]);
 
                 var helper = new MqttHelper();
-                await helper.CreateClient(clientId, ip1, port1, account, pwd, mellariaApiPort, MqttClient_ConnectedAsync, Client_DisconnectedAsync, MqttClient_ApplicationMessageReceivedAsync);
+                await helper.CreateClient(clientId, mqttIp, mqttPort, account, pwd, mellariaApiPort, MqttClient_ConnectedAsync, Client_DisconnectedAsync, MqttClient_ApplicationMessageReceivedAsync);
             }
             catch (Exception ex)
             {

@@ -81,7 +81,7 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Services
                                     }
                                     if (string.IsNullOrEmpty(main.ProcessPath))
                                     {
-                                        main.ProcessPath = CommonHelper.GetDefaultMainMainPath();
+                                        main.ProcessPath = CommonHelper.GetDefaultMainPath();
                                     }
                                     NLogHelper.Info("未获取到SMDC注册表路径，60s后重试");
                                     Task.Delay(60000).Wait();
@@ -207,29 +207,29 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Services
             NLogHelper.Info("开始修改进程信息： " + JsonConvert.SerializeObject(item));
             // The entry is matched by its exact ProcessPath with no normalisation, unlike the
             // heartbeat lookup.
-            var RegisterInfo = this.RegisterSource.FirstOrDefault(t => t.ProcessPath == item.ProcessPath);
-            if (RegisterInfo == null)
+            var registerInfo = this.RegisterSource.FirstOrDefault(t => t.ProcessPath == item.ProcessPath);
+            if (registerInfo == null)
             {
                 NLogHelper.Info("未找到修改进程信息： " + JsonConvert.SerializeObject(item));
                 return;
             }
 
-            RegisterInfo.Remark = item.Remark;
-            RegisterInfo.ModifiedTime = DateTime.Now;
+            registerInfo.Remark = item.Remark;
+            registerInfo.ModifiedTime = DateTime.Now;
             // The requested project path and port are stored in the Edit* fields; SetProjectPath
             // and SetWebapiPort below read the incoming item, not the stored entry.
-            RegisterInfo.EditProjectPath = item.EditProjectPath;
-            RegisterInfo.EditWebApiPort = item.EditWebApiPort;
-            RegisterInfo.EditStatus = (int)EditStatusEnum.Edit;
+            registerInfo.EditProjectPath = item.EditProjectPath;
+            registerInfo.EditWebApiPort = item.EditWebApiPort;
+            registerInfo.EditStatus = (int)EditStatusEnum.Edit;
             SaveProcessInfo();
             SetProjectPath(item);
             SetWebapiPort(item);
-            if (!string.IsNullOrWhiteSpace(RegisterInfo.ProcessPath))
+            if (!string.IsNullOrWhiteSpace(registerInfo.ProcessPath))
             {
-                NLogHelper.Info($"进程状态修改： {RegisterInfo.ProcessPath}：{RegisterInfo.EditStatus}");
+                NLogHelper.Info($"进程状态修改： {registerInfo.ProcessPath}：{registerInfo.EditStatus}");
                 // A tick key comes from ModifiedTime, so two changes to the same path in the same
                 // tick collapse into one entry and the later one wins.
-                this.taskDic.GetOrAdd(RegisterInfo.ProcessPath, new ConcurrentDictionary<long, int?>())[RegisterInfo.ModifiedTime.Ticks] = RegisterInfo.EditStatus;
+                this.taskDic.GetOrAdd(registerInfo.ProcessPath, new ConcurrentDictionary<long, int?>())[registerInfo.ModifiedTime.Ticks] = registerInfo.EditStatus;
             }
 
         }

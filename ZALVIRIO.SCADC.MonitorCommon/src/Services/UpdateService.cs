@@ -135,14 +135,14 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Services
                 var dataModel = JsonConvert.DeserializeObject<JObject>(File.ReadAllText(dataModuleFile));
                 // Takes the first data link named exactly "WebAPILink"; a link with no Name field
                 // throws here.
-                JToken web_Model = dataModel["DataLinks"].Where(t => t["Name"].ToString() == "WebAPILink").FirstOrDefault();
-                if (web_Model == null)
+                JToken webApiLink = dataModel["DataLinks"].Where(t => t["Name"].ToString() == "WebAPILink").FirstOrDefault();
+                if (webApiLink == null)
                 {
                     throw new Exception("WebApi配置信息不存在");
                 }
                 // Throws if the port is missing or not a whole number, and unlike
                 // RegisterInfo.GetWebApiPort there is no fallback port.
-                return Convert.ToInt32(web_Model["LinkConfig"]["Port"].ToString());
+                return Convert.ToInt32(webApiLink["LinkConfig"]["Port"].ToString());
             }
             catch (Exception ex)
             {
