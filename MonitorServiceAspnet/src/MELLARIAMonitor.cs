@@ -80,9 +80,7 @@ namespace MonitorServiceAspnet
         {
             get
             {
-                var config = registerService.GetMonitorConfig();
-                bool isMultiProcess = config.EnableMultiProcess;
-                return isMultiProcess;
+                return registerService.GetMonitorConfig().EnableMultiProcess;
             }
         }
 
@@ -701,8 +699,7 @@ namespace MonitorServiceAspnet
             try
             {
                 var iotServiceConfig = GetIotServiceConfig(projectPath);
-                bool isEnable = Convert.ToBoolean(iotServiceConfig["Enable"].ToString());
-                return isEnable;
+                return Convert.ToBoolean(iotServiceConfig["Enable"].ToString());
             }  
             catch (Exception ex)
             {

@@ -22,8 +22,7 @@ namespace ZALVIRIO.SCADC.MonitorCommon
                 if (File.Exists(path))
                 {
                     var fileStr = File.ReadAllText(path);
-                    var systemConfig = JsonConvert.DeserializeObject<T>(fileStr);
-                    return systemConfig;
+                    return JsonConvert.DeserializeObject<T>(fileStr);
                 }
 
                 return default(T);

@@ -88,8 +88,7 @@ namespace MonitorServiceAspnet.Middleware
 
                 using (var reader = new StreamReader(ms, Encoding.UTF8))
                 {
-                    var msg = await reader.ReadToEndAsync();
-                    return msg;
+                    return await reader.ReadToEndAsync();
                 }
             }
 

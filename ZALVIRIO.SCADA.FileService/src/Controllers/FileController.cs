@@ -296,7 +296,7 @@ namespace ZALVIRIO.SCADA.FileService.Controllers
 
         private string GetServerAddress()
         {
-            var localFolder = Path.Combine(Path.Combine(Environment.CurrentDirectory, "Config"));
+            var localFolder = Path.Combine(Environment.CurrentDirectory, "Config");
             var filepath = Path.Combine(localFolder, "FileServerConfig.scfg");
             filepath = filepath.Replace("\\", "/");
             string fileContent = string.Empty;
@@ -416,9 +416,7 @@ namespace ZALVIRIO.SCADA.FileService.Controllers
             {
                 int port = _updateService.GetWebApiPort(dir);
 
-                bool isRunning = WebHelper.Get<bool>($"http://localhost:{port}/DataService/WebApi/IsConnection");
-
-                return isRunning;
+                return WebHelper.Get<bool>($"http://localhost:{port}/DataService/WebApi/IsConnection");
 
             }
             catch (HttpRequestException ex)
@@ -438,8 +436,7 @@ namespace ZALVIRIO.SCADA.FileService.Controllers
             string url = $"http://localhost:{port}/DataService/WebApi/GetCurProcessId";
             try
             {
-                int processId = WebHelper.Get<int>(url);
-                return processId;
+                return WebHelper.Get<int>(url);
             }
             catch (HttpRequestException ex)
             {

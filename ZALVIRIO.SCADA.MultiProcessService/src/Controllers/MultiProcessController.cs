@@ -653,8 +653,7 @@ namespace ZALVIRIO.SCADA.MultiProcessService.Controllers
         /// </summary>
         private RegisterInfo GetRegisterInfo(int processId)
         {
-            var info = _registerService.GetAllRegisterInfos().FirstOrDefault(t => t.ProcessId.HasValue&& t.ProcessId.Value==processId) ?? throw new Exception($"找不到路径为{processId}的进程注册信息");
-            return info;
+            return _registerService.GetAllRegisterInfos().FirstOrDefault(t => t.ProcessId.HasValue&& t.ProcessId.Value==processId) ?? throw new Exception($"找不到路径为{processId}的进程注册信息");
         }
 
         /// <summary>

@@ -82,8 +82,7 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Helper
             WebApiHelper webApiHelper = new WebApiHelper($"http://{ip}:{port}/api/root/rpc/login");
 
             string json = webApiHelper.Request<object>(model, "POST", "application/json");
-            var res = Newtonsoft.Json.JsonConvert.DeserializeObject<IOTApiResponseModel<T>>(json);
-            return res;
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<IOTApiResponseModel<T>>(json);
         }
 
         /// <summary>
@@ -108,8 +107,7 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Helper
             headers.Add("Authorization", token);
             string res = webApiHelper.Request<object>(model, "POST", "application/json", headers, recordBody);
 
-            var erroModel = JsonConvert.DeserializeObject<IOTApiResponseModel<T>>(res);
-            return erroModel;
+            return JsonConvert.DeserializeObject<IOTApiResponseModel<T>>(res);
         }
 
         /// <summary>

@@ -213,9 +213,7 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Models
                 var defaultProjectPath = data["DefaultProject"].ToString();
                 var projectPath = data["CurrentProject"]?.ToString();
 
-                var currentProjectPath = string.IsNullOrEmpty(projectPath) ? defaultProjectPath : projectPath;
-
-                return currentProjectPath;
+                return string.IsNullOrEmpty(projectPath) ? defaultProjectPath : projectPath;
             }
             catch (Exception ex)
             {

@@ -177,9 +177,7 @@ namespace ZALVIRIO.SCADC.MonitorCommon.Services
                 var projectPath = data["CurrentProject"]?.ToString();
                 // CurrentProject wins when it is set; DefaultProject is used only when
                 // CurrentProject is empty.
-                var currentProjectPath = string.IsNullOrEmpty(projectPath) ? defaultProjectPath : projectPath;
-
-                return currentProjectPath;
+                return string.IsNullOrEmpty(projectPath) ? defaultProjectPath : projectPath;
             }
             catch (Exception ex)
             {
