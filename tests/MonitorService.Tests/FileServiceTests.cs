@@ -7,7 +7,7 @@ using static MonitorService.Tests.ServiceFixture;
 
 namespace MonitorService.Tests
 {
-    /// <summary>Jobs 11-14: driver update, upgrade, the file service's local side and server side.</summary>
+    /// <summary>Driver update, upgrade, the file service's local side and server side.</summary>
     [Collection("service")]
     public class FileServiceTests
     {

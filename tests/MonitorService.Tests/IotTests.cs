@@ -8,7 +8,7 @@ using static MonitorService.Tests.ServiceFixture;
 
 namespace MonitorService.Tests
 {
-    /// <summary>Job 15: the IoT watchdog and a FirmwareUpgrade command ending in /Iot/Upgrade.</summary>
+    /// <summary>The IoT watchdog and a FirmwareUpgrade command ending in /Iot/Upgrade.</summary>
     [Collection("service")]
     public class IotTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MonitorService.Tests
 {
-    /// <summary>Job 1 (start, Swagger, static sites), jobs 16 and 17 (log relays).</summary>
+    /// <summary>Start (Swagger, static sites) and the WebSocket and SignalR log relays.</summary>
     [Collection("service")]
     public class StartTests
     {

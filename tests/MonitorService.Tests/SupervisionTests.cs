@@ -5,7 +5,7 @@ using static MonitorService.Tests.ServiceFixture;
 
 namespace MonitorService.Tests
 {
-    /// <summary>Jobs 2-10 against the runtime stand-in installed in /usr/MELLARIARunnerCore.</summary>
+    /// <summary>The instance register, its modes and the supervision loop, against the runtime stand-in installed in /usr/MELLARIARunnerCore.</summary>
     [Collection("service")]
     public class SupervisionTests
     {
